@@ -186,8 +186,8 @@ namespace IntMobileScheduler
         }
 
         /// <summary>
-        /// Every action gets the mobile connection string, even the one that reads central data.
-        /// The central string is built but not passed to any action.
+        /// The action that gathers the central base's information gets the central connection
+        /// string; the other six get the mobile one.
         /// </summary>
         void InitTimers()
         {
@@ -206,7 +206,7 @@ namespace IntMobileScheduler
 
             IntegrationAction intAction = new IntegrationAction(_intervalGainingInfoCentralBase);
             intAction.Action += new IntegrationAction.ActionEventHandler(GainingInfoCentralBase_Action);
-            intAction.InitConnection(sConnectionStringM);            
+            intAction.InitConnection(sConnectionStringC);            
             _htActions.Add("GainingInfoCentralBase", intAction);
             
             intAction = new IntegrationAction(_intervalExportFromMobile);

@@ -128,10 +128,10 @@ namespace IntMobileScheduler
                 iStpCnt = 0;
                 if (!bStopProcess)
                 {
+                    if (goodway == 4) return false;
                     Thread.Sleep(5000 * (goodway + 1));
                 }
                 goodway++;
-                if (goodway == 5) return false;
             }
 
             return true;

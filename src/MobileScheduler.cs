@@ -59,9 +59,9 @@ namespace IntMobileScheduler
 
                 if (!_intProcessManager.CreateIntegration()) 
                 {
-                    // Thrown so that the catch below ends the start. The service itself keeps
-                    // running with no active jobs.
-                    throw new Exception("No defined integration process. Service stopped!");
+                    EventLog.WriteEntry("MobileScheduler", "No defined integration process. Service stopped!", EventLogEntryType.Warning);
+                    Stop();
+                    return;
                 }
 
                 _intProcessManager.Start();
