@@ -45,12 +45,15 @@ namespace IntMobileScheduler
         {
             // Skips a tick while the previous run is still going, so one action never runs twice
             // at once on the shared connection.
-            if (_working)
+            lock (this)
             {
-                return;
-            }
+                if (_working)
+                {
+                    return;
+                }
 
-            _working = true;
+                _working = true;
+            }
 
             if (Action != null)
             {
@@ -63,13 +66,11 @@ namespace IntMobileScheduler
                     SqlCommand com = new SqlCommand("set dateformat ymd", _connection);
                     com.ExecuteNonQuery();
 
-                    // Only SqlException is caught below; any other exception leaves this handler,
-                    // and System.Timers.Timer swallows it.
                     Action(_connection, this);
                 }
-                catch (SqlException sqlExc)
+                catch (Exception exc)
                 {                    
-                    EventLog.WriteEntry("MobileScheduler", String.Format("Error during integration process execution.Details: {0}", sqlExc.Message + " " + (sqlExc.InnerException != null ? sqlExc.InnerException.Message : string.Empty)), EventLogEntryType.Error);                    
+                    EventLog.WriteEntry("MobileScheduler", String.Format("Error during integration process execution.Details: {0}", exc.Message + " " + (exc.InnerException != null ? exc.InnerException.Message : string.Empty)), EventLogEntryType.Error);                    
                 }
                 finally
                 {

@@ -125,10 +125,10 @@ namespace IntMobileScheduler
                 conn.Open();
                 conn.Close();
             }
-            catch
+            catch (Exception ex)
             {
-                EventLog.WriteEntry("MobileScheduler", String.Format("No connection to central database. Details: Server - {0}, Central database - {1}, Mobile database - {2}",
-                   _serverName, _centralBase, _mobileBase), EventLogEntryType.Error);                
+                EventLog.WriteEntry("MobileScheduler", String.Format("No connection to central database. Details: Server - {0}, Central database - {1}, Mobile database - {2}. {3}",
+                   _serverName, _centralBase, _mobileBase, ex.Message), EventLogEntryType.Error);                
                 return false;
             }
 
@@ -139,10 +139,10 @@ namespace IntMobileScheduler
                 conn.Open();
                 conn.Close();
             }
-            catch
+            catch (Exception ex)
             {
-                EventLog.WriteEntry("MobileScheduler", String.Format("No connection to mobile database. Details: Server - {0}, Central database - {1}, Mobile database - {2}",
-                                         _serverName, _centralBase, _mobileBase), EventLogEntryType.Error);                
+                EventLog.WriteEntry("MobileScheduler", String.Format("No connection to mobile database. Details: Server - {0}, Central database - {1}, Mobile database - {2}. {3}",
+                                         _serverName, _centralBase, _mobileBase, ex.Message), EventLogEntryType.Error);                
                 return false;
             }
 
@@ -180,7 +180,7 @@ namespace IntMobileScheduler
             }
             finally
             {
-                // OpenRegistry may return null; the cast above then throws before this check.
+                // OpenRegistry throws RegConnectionEx for a missing key instead of returning null.
                 if(regConKey != null) regConKey.Dispose();
             }
         }
