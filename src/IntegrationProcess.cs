@@ -57,11 +57,11 @@ namespace IntMobileScheduler
             set { _mobileBase = value; }
         }
 
-        internal IntegrationProcess(string uniqueId, string ServerName, string centralBase, string mobileBase)
+        internal IntegrationProcess(string uniqueId, string serverName, string centralBase, string mobileBase)
         {
             _uniqueId = uniqueId;
 
-            _serverName = ServerName;
+            _serverName = serverName;
             _centralBase = centralBase;
             _mobileBase = mobileBase;
         }

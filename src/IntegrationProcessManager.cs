@@ -107,7 +107,7 @@ namespace IntMobileScheduler
            
             bool bStopProcess = false;
             int iStpCnt = 0;
-            int goodway = 0;
+            int iPass = 0;
 
             while(!bStopProcess)
             {              
@@ -128,10 +128,10 @@ namespace IntMobileScheduler
                 iStpCnt = 0;
                 if (!bStopProcess)
                 {
-                    if (goodway == 4) return false;
-                    Thread.Sleep(5000 * (goodway + 1));
+                    if (iPass == 4) return false;
+                    Thread.Sleep(5000 * (iPass + 1));
                 }
-                goodway++;
+                iPass++;
             }
 
             return true;
