@@ -68,8 +68,6 @@ namespace IntMobileScheduler
 
         internal bool InitProccess()
         {
-            RegData rDataC = new RegData("Data");
-
             string sIntervals = RegDataBaseManager.GetDataBaseSetting(_uniqueId);
 
             string[] sIntervalsArr = sIntervals.Split(';');
